@@ -27,7 +27,7 @@ internal static class FrameAssets
         {
             // A null result is turned into a throw, so a null and an exception both end in Failure
             // and one logged error.
-            _registered = Bundles.Register(Plugin.ModId, Pack, BundleFile)
+            _registered = Bundles.Register(Plugin.Id, Pack, BundleFile)
                 ?? throw new System.IO.InvalidDataException(
                     $"ForgeVisual did not register {BundleFile} (its error is in the log)");
         }
@@ -118,7 +118,7 @@ internal static class FrameAssets
     }
 
     // A prop outside a suit, parented to the given transform when there is one.
-    internal static GameObject? SpawnProp(string prefab, Vector3 position, Quaternion rotation, Transform? parent)
+    internal static GameObject? SpawnProp(string prefab, Vector3 position, Quaternion rotation, Transform? parent = null)
     {
         return Bundle is not null && Models.Get(prefab) is { } handle
             ? handle.Spawn(position, rotation, parent)

@@ -25,7 +25,7 @@ internal static class FrameAudio
     {
         // A repeated Load keeps the library already loaded, and only Dispose clears it so the next
         // Load builds a new one.
-        _sounds ??= AudioKit.Load(Plugin.ModId);
+        _sounds ??= AudioKit.Load(Plugin.Id);
     }
 
     internal static void Clear() => _sounds?.StopAll();

@@ -5,7 +5,7 @@ namespace ForgeOrdnanceFrames;
 
 // The weapon aboard one suit: its parent, local place and renderers are noted when it is taken,
 // and it is placed in the suit's hands or on its back, hung against the chest once measured.
-internal sealed class FrameCarry
+internal sealed partial class FrameCarry
 {
     private ItemEquippable? _item;
     private bool _displaced;

@@ -17,7 +17,7 @@ internal static class FrameKeys
 
     internal static void Register()
     {
-        UIKitMod ui = UIKit.Mod(Plugin.GUID);
+        UIKitMod ui = UIKit.Mod(Plugin.Id);
         // Exit is restricted to the Ground and Walk movement modes. The other two take the All
         // default.
         Exit = Add(ui, "Exit", "keys.exit", "G", KeyMode.Hold,

@@ -21,7 +21,7 @@ internal static class FrameNetwork
     {
         // Repeat calls are ignored, so handlers are never attached twice.
         if (_channel != null) return;
-        _channel = Net.Open(Plugin.GUID, InboxLimit);
+        _channel = Net.Open(Plugin.Id, InboxLimit);
         _channel.On<FrameRequestMessage>("Request", FrameWorld.OnRequest);
         _channel.On<FrameRejectMessage>("Reject", FrameWorld.OnReject);
         // Fire, Bump and Hit go out best-effort. The rest use the channel's default delivery.

@@ -43,7 +43,7 @@ internal static class FrameRockets
         // The zero check keeps an unpiloted suit from counting as piloted; with no local player
         // the comparison is false.
         var piloted = unit.Record.Pilot != 0UL && unit.Record.Pilot == SNetwork.SNet.LocalPlayer?.Lookup;
-        FrameAudio.PlayAt(FrameSound.RocketLaunch, FrameAudio.Identity(unit), from0, AudioKit.DimensionAt(from0, true), piloted);
+        FrameAudio.PlayAt(FrameSound.Rocket, FrameAudio.Identity(unit), from0, AudioKit.DimensionAt(from0, true), piloted);
         for (var i = 0; i < r.Salvo; i++)
         {
             // Spread moves the end point only on X and Z, so every shot keeps the target's height.

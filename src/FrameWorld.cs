@@ -304,7 +304,7 @@ internal static class FrameWorld
         {
             FrameNetwork.Reject(sender, new FrameRejectMessage
             {
-                Thrower = m.Thrower, ThrowId = m.ThrowId, Kind = (byte)FrameRequestKind.Rocket, Reason = (byte)reason
+                Thrower = m.Thrower, ThrowId = m.ThrowId, Kind = (byte)FrameRequestKind.Rockets, Reason = (byte)reason
             });
             return;
         }
@@ -759,7 +759,7 @@ internal static class FrameWorld
     internal static void CheckpointReloaded()
     {
         FrameRockets.Clear();
-        FrameNetwork.Reset(); LocalPilot.Release("checkpoint reload", transferCamera: false);
+        FrameNetwork.Reset(); LocalPilot.Release("checkpoint reload", keepView: false);
         MechGun.AfterReload(Now);
         // An incomplete snapshot leaves the current suits in place. Tick retries the restore once
         // the snapshot completes.

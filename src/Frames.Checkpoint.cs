@@ -36,7 +36,7 @@ internal sealed class FrameCheckpoint
 
             // Restored suits come back operational and unpiloted with no timers
             // running; of the flags only bit 2 carries over.
-            state.State = (Byte)FrameState.Operational;
+            state.State = (Byte)FrameState.Idle;
             state.Pilot = 0;
             state.Flags &= 2;
             state.BoostRemaining = state.StateRemaining = 0f;
@@ -60,7 +60,7 @@ internal sealed class FrameCheckpoint
 
         yield return new FrameCheckpointMessage
         {
-            Kind = FrameCheckpointMessage.Header,
+            Kind = FrameCheckpointMessage.Begin,
             Revision = this.Revision,
             Count = this.Count,
         };
@@ -69,7 +69,7 @@ internal sealed class FrameCheckpoint
 
         yield return new FrameCheckpointMessage
         {
-            Kind = FrameCheckpointMessage.Footer,
+            Kind = FrameCheckpointMessage.Commit,
             Revision = this.Revision,
         };
     }
@@ -78,7 +78,7 @@ internal sealed class FrameCheckpoint
     {
         switch (message.Kind)
         {
-            case FrameCheckpointMessage.Header:
+            case FrameCheckpointMessage.Begin:
                 // Older headers are ignored. An equal or newer one restarts reception.
                 if (message.Revision < this.Revision) return;
                 // The snapshot stays incomplete until a matching footer commits, and Restore
@@ -109,7 +109,7 @@ internal sealed class FrameCheckpoint
                 this._incoming.Add(message);
                 break;
 
-            case FrameCheckpointMessage.Footer:
+            case FrameCheckpointMessage.Commit:
                 if (message.Revision != this._incomingRevision) return;
                 // The footer commits only on the exact count. Otherwise the old entries remain but
                 // IsComplete stays false.
