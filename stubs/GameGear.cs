@@ -31,6 +31,18 @@ namespace Gear
 
         public bool IsReloading => _reloadDone > 0f;
 
+        // When the held trigger may fire next.
+        public float NextShotAt { get => _nextShot; set => _nextShot = value; }
+
+        // One round spent and shot now, as the held trigger does; false with the clip empty.
+        public bool FireOnce()
+        {
+            if (Clip <= 0) return false;
+            Clip--;
+            Shoot();
+            return true;
+        }
+
         // Seconds a reload takes.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float ReloadDuration() => ReloadTime;
@@ -67,6 +79,7 @@ namespace Gear
         {
             Transform eye = Owner.FPSCamera.transform;
             Vector3 dir = eye.forward;
+            ForgeAudio.AudioKit.BodySoundAt(Owner.gameObject, ForgeAudio.BodySound.Gunfire, eye.position);
             foreach (RaycastHit hit in Physics.RaycastAll(eye.position, dir, Range))
             {
                 // The shooter's own body is not hit.

@@ -1,9 +1,10 @@
 // Stands in for the game's players: the player agent and its parts (locomotion, stamina, camera,
-// first-person arms, inventory and backpack, damage and limbs, body model, hand IK, nav marker)
+// first-person arms, flashlight, inventory and backpack, damage and limbs, body model, hand IK, nav marker)
 // and the player manager.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Agents;
+using GTFO.API.Extensions;
 using GameData;
 using Il2CppInterop.Runtime.InteropTypes;
 using SNetwork;
@@ -75,6 +76,24 @@ namespace Player
 {
     public partial class PlayerAgent : Agent
     {
+        private Light _flashlight;
+
+        // The player's flashlight: a spot light at the eye (the first-person camera, else the
+        // body's head), made on first use.
+        public Light Flashlight
+        {
+            get
+            {
+                if (_flashlight != null) return _flashlight;
+                var at = FPSCamera != null ? FPSCamera.transform : AnimatorBody?.FindDeep("Head") ?? transform;
+                _flashlight = at.gameObject.AddChild("Flashlight", Vector3.zero).AddComponent<Light>();
+                _flashlight.type = LightType.Spot;
+                _flashlight.range = 12f;
+                _flashlight.spotAngle = 45f;
+                return _flashlight;
+            }
+        }
+
         public SNet_Player Owner { get; internal set; }
         public bool IsLocallyOwned { get; internal set; }
         public int PlayerSlotIndex { get; internal set; }

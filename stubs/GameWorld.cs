@@ -21,6 +21,8 @@ public static partial class Game
     private static readonly List<EnemyAgent> LiveEnemies = new();
     private static readonly List<GameObject> Props = new();   // doors and unseen attackers, gone with the level
     private static int _spawned;
+    private const float Stride = 0.75f;
+    private static float _stride;
 
     public static IReadOnlyList<EnemyAgent> Enemies => LiveEnemies;
 
@@ -325,7 +327,14 @@ public static partial class Game
         p.transform.position = to;
         controller.LastMove = to - from;
         controller.SmoothPosition = to;
-        bool moved = new Vector3(to.x - from.x, 0f, to.z - from.z).sqrMagnitude > 1e-8f;
+        float stepped = new Vector3(to.x - from.x, 0f, to.z - from.z).magnitude;
+        bool moved = stepped > 1e-4f;
+        // A footstep every stride on the ground, offered to whoever has claimed the body's sounds.
+        if (grounded && (_stride += stepped) >= Stride)
+        {
+            _stride -= Stride;
+            ForgeAudio.AudioKit.BodySoundAt(p.gameObject, ForgeAudio.BodySound.Footstep, to);
+        }
         locomotion.m_currentStateEnum = !grounded
             ? p.VerticalSpeed > 0f ? PlayerLocomotion.PLOC_State.Jump : PlayerLocomotion.PLOC_State.Fall
             : !moved ? PlayerLocomotion.PLOC_State.Stand
