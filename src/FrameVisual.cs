@@ -461,7 +461,7 @@ internal sealed partial class FrameVisual : IBodySoundHandler
     {
         var record = _unit.Record;
         if (_pilot != null && _pilot.WasCollected) _pilot = null;
-        switch (record.State)
+        switch (_shown)
         {
             case FrameState.Entering:
             {
