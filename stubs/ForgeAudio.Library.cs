@@ -57,10 +57,10 @@ public sealed partial class AudioLibrary : IDisposable
 
     public PlayResult Play(string cue, PlayOptions options) => Start(cue, options, "");
 
-    public PlayResult Play(string cue, Vector3 position, PlayOptions options) => Start(cue, options, " at " + At(position));
+    public PlayResult Play(string cue, Vector3 position, PlayOptions options) => Start(cue, options, " at " + Stubs.Screen.At(position));
 
     public PlayResult Play(string cue, Transform target, PlayOptions options)
-        => target == null || target.WasCollected ? default : Start(cue, options, " at " + At(target.position));
+        => target == null || target.WasCollected ? default : Start(cue, options, " at " + Stubs.Screen.At(target.position));
 
     private PlayResult Start(string cue, PlayOptions options, string where)
     {
@@ -93,5 +93,4 @@ public sealed partial class AudioLibrary : IDisposable
         _disposed = true;
     }
 
-    private static string At(Vector3 v) => string.Create(CultureInfo.InvariantCulture, $"{v.x:0.0},{v.y:0.0},{v.z:0.0}");
 }

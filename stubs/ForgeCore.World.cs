@@ -19,7 +19,7 @@ public static partial class Players
     public static void Warp(PlayerAgent agent, eDimensionIndex dimension, Vector3 position, Vector3 forward, WarpMode mode)
     {
         agent.TryWarpTo(dimension, position, forward);
-        Stubs.Screen.Say($"{agent.name} warped to {position.x:0.0},{position.y:0.0},{position.z:0.0}");
+        Stubs.Screen.Say($"{agent.name} warped to {Stubs.Screen.At(position)}");
     }
 }
 

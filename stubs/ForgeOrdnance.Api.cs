@@ -207,7 +207,7 @@ public static partial class OrdnanceApi
             return sent ? null : Refusal("no host to call in from");
         }
         uint id = LastThrow[thrower] = (LastThrow.TryGetValue(thrower, out var last) ? last : 0) + 1;
-        Stubs.Screen.Say($"ordnance {definition.Name} thrown at {at.x:0.0},{at.y:0.0},{at.z:0.0}");
+        Stubs.Screen.Say($"ordnance {definition.Name} thrown at {Stubs.Screen.At(at)}");
         Payloads[definition.Payload].Execute(new OrdnanceExecution
         {
             SummonerLookup = thrower, ThrowId = id, Parameters = definition.Parameters, Definition = definition,

@@ -94,7 +94,7 @@ namespace ForgeOrdnance
                     if (ForgeCore.Enemies.Alert(enemy) < 1f) alerted++;
                     enemy.Alertness = 1f;
                 }
-            Stubs.Screen.Say($"impact {transform.name} at {ground.x:0.0},{ground.y:0.0},{ground.z:0.0}"
+            Stubs.Screen.Say($"impact {transform.name} at {Stubs.Screen.At(ground)}"
                 + (shake > 0f ? $": shake {shake:0.00} at {impact.Frequency:0} Hz for {impact.Seconds:0.0} s" : ": no shake")
                 + (impact.NoiseRadius > 0f ? $", noise {impact.NoiseRadius:0} m alerts {alerted}" : ""));
         }

@@ -69,7 +69,7 @@ public sealed partial class ModelHandle
         var copy = Build();
         copy.transform.SetParent(parent, false);
         copy.transform.SetPositionAndRotation(position, rotation);
-        Stubs.Screen.Say($"model {Name} spawned at {Line.V(position)}");
+        Stubs.Screen.Say($"model {Name} spawned at {Stubs.Screen.At(position)}");
         return copy;
     }
 

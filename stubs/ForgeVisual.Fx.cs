@@ -50,17 +50,17 @@ public static partial class Fx
     private static int _keys;
 
     public static void Play(FxHandle fx, Vector3 position, Vector3 direction, float diameter = 0f, Color glow = default)
-        => Stubs.Screen.Say($"fx {fx.Name} at {position.Say()}{(diameter > 0f ? $" size {diameter:0.0}" : "")}{(glow != default ? " glow " + Line.C(glow) : "")}");
+        => Stubs.Screen.Say($"fx {fx.Name} at {Stubs.Screen.At(position)}{(diameter > 0f ? $" size {diameter:0.0}" : "")}{(glow != default ? " glow " + Line.C(glow) : "")}");
 
     // An effect kept going under a key: printed when the key starts it or changes it.
     public static void Hold(FxHandle fx, int key, Vector3 position, Vector3 direction, float diameter = 0f, Color glow = default)
     {
         if (Held.TryGetValue(key, out var held) && held == fx) return;
         Held[key] = fx;
-        Stubs.Screen.Say($"fx {fx.Name} held at {position.Say()}");
+        Stubs.Screen.Say($"fx {fx.Name} held at {Stubs.Screen.At(position)}");
     }
 
-    public static void Tracer(Vector3 from, Vector3 to) => Stubs.Screen.Say($"tracer {from.Say()} -> {to.Say()}");
+    public static void Tracer(Vector3 from, Vector3 to) => Stubs.Screen.Say($"tracer {Stubs.Screen.At(from)} -> {Stubs.Screen.At(to)}");
 
     // "Library:slot" of a loaded library, or "Game:name", the game's own effects (the stand-in
     // game has every effect it is asked for).
@@ -75,8 +75,6 @@ public static partial class Fx
     }
 
     public static int NewKey() => ++_keys;
-
-    private static string Say(this Vector3 v) => Line.V(v);
 }
 
 public enum FxBlend { Alpha, Additive }
@@ -96,7 +94,7 @@ public static partial class Trails
 {
     public static Trail Rent(Vector3 at, TrailStyle style)
     {
-        Stubs.Screen.Say($"trail at {Line.V(at)}");
+        Stubs.Screen.Say($"trail at {Stubs.Screen.At(at)}");
         return new Trail(at, style);
     }
 }
@@ -132,6 +130,6 @@ public sealed partial class Trail
     {
         if (_ended) return;
         _ended = true;
-        Stubs.Screen.Say($"trail ended at {Line.V(Head)} (tail {Line.V(_points.Peek())})");
+        Stubs.Screen.Say($"trail ended at {Stubs.Screen.At(Head)} (tail {Stubs.Screen.At(_points.Peek())})");
     }
 }

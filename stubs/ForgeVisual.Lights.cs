@@ -69,7 +69,7 @@ public static partial class PointLights
             light.color = spec.Colour;
             light.range = spec.Range;
             Held[handle = ++_next] = light;
-            Stubs.Screen.Say($"light {Line.C(spec.Colour)} at {Line.V(at)} range {spec.Range:0.0}");
+            Stubs.Screen.Say($"light {Line.C(spec.Colour)} at {Stubs.Screen.At(at)} range {spec.Range:0.0}");
         }
         light.transform.position = at;
         // Flicker takes up to that share off the intensity, wavering with time.

@@ -14,7 +14,6 @@ internal static class Line
     private static readonly Dictionary<string, (int Count, string State)> Looks = new();
     private static bool _hooked;
 
-    internal static string V(Vector3 v) => string.Create(CultureInfo.InvariantCulture, $"{v.x:0.0},{v.y:0.0},{v.z:0.0}");
     internal static string C(Color c) => string.Create(CultureInfo.InvariantCulture, $"{c.r:0.0},{c.g:0.0},{c.b:0.0}");
 
     // The model a part belongs to: its topmost node.

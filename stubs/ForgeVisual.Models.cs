@@ -23,13 +23,7 @@ public static partial class Models
 
     // Depth-first search below root, root itself included.
     public static Transform Find(Transform root, string name)
-    {
-        if (root == null) return null;
-        if (root.name == name) return root;
-        for (var i = 0; i < root.childCount; i++)
-            if (Find(root.GetChild(i), name) is { } hit) return hit;
-        return null;
-    }
+        => root == null ? null : root.name == name ? root : root.FindDeep(name);
 
     // A body's bone under any of its names (humanoid or rig).
     internal static Transform BodyBoneOf(Transform body, BodyBone bone)

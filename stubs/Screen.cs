@@ -7,6 +7,9 @@ namespace Stubs;
 public static class Screen
 {
     public static void Say(string text) => Console.WriteLine(FormattableString.Invariant($"{UnityEngine.Time.time:0.00} {text}"));
+
+    // A point as the printed lines show it.
+    public static string At(UnityEngine.Vector3 v) => FormattableString.Invariant($"{v.x:0.0},{v.y:0.0},{v.z:0.0}");
 }
 
 public static class ModFiles
