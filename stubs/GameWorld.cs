@@ -123,6 +123,10 @@ public static partial class Game
         agent.Inventory.Wield(InventorySlot.GearStandard, gun);
         var backpack = PlayerBackpackManager.Backpacks[owner.Lookup] = new PlayerBackpack();
         backpack.Put(InventorySlot.GearStandard, gun);
+        // A heavy item in the pocket slot, carried on the back until wielded.
+        var heavy = new GameObject("Power Cell").AddComponent<ItemEquippable>();
+        heavy.gameObject.AddComponent<MeshRenderer>();
+        backpack.Put(InventorySlot.InPocket, heavy);
 
         if (local)
         {
