@@ -27,11 +27,29 @@ internal static class Program
 
     private static int Main(string[] args)
     {
-        Game.Join(1, "Host", local: true, master: true);
+        // --host PORT opens the session to a second process; --join PORT joins it as the client.
+        var (host, join) = (args.Length == 2 && args[0] == "--host", args.Length == 2 && args[0] == "--join");
+        if (args.Length != 0 && !host && !join)
+        {
+            Console.WriteLine("usage: example [--host PORT | --join PORT]");
+            return 1;
+        }
+        try
+        {
+            if (join) Game.Connect(int.Parse(args[1], CultureInfo.InvariantCulture), "Client");
+            else Game.Join(1, "Host", local: true, master: true);
+        }
+        catch (System.Net.Sockets.SocketException error)
+        {
+            Console.WriteLine($"error: no host on port {args[1]}: {error.Message}");
+            return 1;
+        }
         if (LoadPlugins() == 0) return 1;
         Game.SpawnPlayer(SNetwork.SNet.LocalPlayer, Vector3.zero, local: true);
         Game.Build();
         Game.Enter();
+        if (host) Game.Open(int.Parse(args[1], CultureInfo.InvariantCulture));
+        if (join) Game.Hello();
         for (string line; (line = Console.ReadLine()) != null;)
         {
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -118,9 +136,16 @@ internal static class Program
         OrdnanceApi.Throw(w[1], Point(w, 2), 0f, plant, overrides);
     }
 
+    // With a second process linked, frames are paced to the wall clock so that both peers' run together.
     private static void Wait(float seconds)
     {
-        for (var i = 0; i < (int)MathF.Round(seconds / FrameSeconds); i++) Frame.Step(FrameSeconds);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (var i = 0; i < (int)MathF.Round(seconds / FrameSeconds); i++)
+        {
+            Frame.Step(FrameSeconds);
+            var ahead = (i + 1) * FrameSeconds - clock.Elapsed.TotalSeconds;
+            if (Net.Link != null && ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
+        }
     }
 
     private static string Key(string name) =>

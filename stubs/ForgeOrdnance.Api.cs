@@ -208,6 +208,8 @@ public static partial class OrdnanceApi
         }
         uint id = LastThrow[thrower] = (LastThrow.TryGetValue(thrower, out var last) ? last : 0) + 1;
         Stubs.Screen.Say($"ordnance {definition.Name} thrown at {Stubs.Screen.At(at)}");
+        // Peers load the definition before the throw's first state reaches them.
+        Peers.BroadcastBytes("Define", Write(w => { w.Write(WorldEpoch); w.Write(definition.File); }));
         Payloads[definition.Payload].Execute(new OrdnanceExecution
         {
             SummonerLookup = thrower, ThrowId = id, Parameters = definition.Parameters, Definition = definition,

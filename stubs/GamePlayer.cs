@@ -46,7 +46,9 @@ public partial class Dam_PlayerDamageBase : MonoBehaviour
     // A hit on the player; a mod may take it first, and then the player loses nothing.
     public void ReceiveDamage(float damage, Agent source)
     {
-        if (!Owner.Alive || damage <= 0f || ForgeCore.PlayerHits.Redirected(Owner, damage, source)) return;
+        if (!Owner.Alive || damage <= 0f) return;
+        Stubs.Game.ShareHit(Owner, damage, source);
+        if (ForgeCore.PlayerHits.Redirected(Owner, damage, source)) return;
         Health = Mathf.Max(0f, Health - damage);
         Stubs.Screen.Say($"{Owner.name} health {Health:0.#}/{HealthMax:0}");
         if (Health > 0f) return;

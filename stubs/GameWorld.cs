@@ -11,6 +11,7 @@ using LevelGeneration;
 using Player;
 using SNetwork;
 using UnityEngine;
+using Net = ForgeCore.Net;
 
 namespace Stubs;
 
@@ -289,11 +290,14 @@ public static partial class Game
     {
         PlayerManager.PlayerAgentsInLevel.RemoveAll(p => p == null);
         LiveEnemies.RemoveAll(e => e == null);
+        (Net.Link as TcpLink)?.Deliver();
+        _session?.Pump();
         var me = PlayerManager.GetLocalPlayerAgent();
         if (me != null)
         {
             Move(me, dt);
             Follow(me);
+            SendPlace(me);
             if (me.Alive && me.Inventory.WieldedSlot == InventorySlot.GearStandard && me.Inventory.WieldedItem is BulletWeapon gun)
                 gun.Tick(Time.time);
         }
