@@ -1,9 +1,6 @@
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
 using Game = Stubs.Game;
-using Keys = Stubs.Keys;
 
 namespace ForgeOrdnanceFrames.Tests;
 
@@ -17,25 +14,19 @@ public class BoardingTests
         return FrameWorld.All[0].Record;
     }
 
-    private static string Hold(string key, float seconds, float after)
-    {
-        Keys.Hold(key, seconds);
-        return Host.Wait(seconds) + Host.Wait(after);
-    }
-
     [Fact]
     public void BoardingFromBehindBootsThePilotInAndExitingStandsThemBesideTheSuit()
     {
         var r = Planted();
         Game.Place(new Vector3(2f, 0f, 2.15f), 0f);
         Assert.Contains("hud board prompt: EXOSUIT | Hold E to board   Armor 100%   Ammo 100%", Host.Wait(0.2f));
-        var boot = Hold("E", 1.2f, 4.2f);
+        var boot = Host.Hold("E", 1.2f, 4.2f);
         foreach (var line in new[] { "sound frames.hold-complete", "hud boot lock group 4", "hud check SENSORS ... OK",
                      "hud link LINK ESTABLISHED", "sound frames.hud-section pitch 1.20", "sound frames.voice-ready" })
             Assert.True(boot.Contains(line), line + "\n" + boot);
         Assert.Matches(@"^suit \d+ Piloted pilot=local", FramesControl.State());
 
-        var leave = Hold("G", 1f, 3f);
+        var leave = Host.Hold("G", 1f, 3f);
         Assert.Contains("sound frames.power-down", leave);
         Assert.Contains("camera handed back", leave);
         Assert.Equal((FrameState.Idle, false), (r.State, r.HasPilot));
@@ -52,7 +43,7 @@ public class BoardingTests
         var shown = Host.Wait(0.2f);
         Assert.Contains(words.BoardBehind, shown);
         Assert.Contains("hud around 2.0,0.0,2.2", shown);
-        Hold("E", 1.2f, 0.2f);
+        Host.Hold("E", 1.2f, 0.2f);
         Assert.Equal(FrameState.Idle, FrameWorld.All[0].Record.State);
     }
 
@@ -73,9 +64,7 @@ public class BoardingTests
     [Fact]
     public void CanEnterRefusesTheSuitFirstThenTheDistanceThenTheBoarder()
     {
-        var spec = FrameSpecParser.Parse(JsonDocument.Parse(
-            JsonNode.Parse(System.IO.File.ReadAllText(Host.Definition()))["Parameters"].ToJsonString()).RootElement);
-        var r = new FrameRecord(1, 1, spec) { State = FrameState.Arriving };
+        var r = new FrameRecord(1, 1, Host.Spec()) { State = FrameState.Arriving };
         Assert.Equal(FrameRejection.NotIdle, FrameRules.CanEnter(r, 9f, true, true));
         r.State = FrameState.Idle;
         Assert.Equal(FrameRejection.TooFar, FrameRules.CanEnter(r, FrameRules.BoardingReach + 0.01f, true, true));

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using ForgeCore;
 using UnityEngine;
 using Xunit;
@@ -14,27 +12,12 @@ namespace ForgeOrdnanceFrames.Tests;
 // Jobs 11 and 13: checkpoints and the level's lifecycle, and the state messages and snapshot they rest on.
 public class CheckpointTests
 {
-    // The first suit, planted at 2,0,3, boarded from behind; its throw id.
-    private static uint Board()
-    {
-        Game.Place(new Vector3(2f, 0f, 2.15f), 0f);
-        Host.Wait(0.2f);
-        Keys.Hold("E", 1.2f);
-        Host.Wait(1.2f);
-        Host.Wait(4.2f);
-        Assert.Matches(@"^suit \d+ Piloted pilot=local", FramesControl.State());
-        return FrameWorld.All[0].Record.ThrowId;
-    }
-
-    private static FrameSpec Spec(Action<JsonObject> edit = null) => FrameSpecParser.Parse(JsonDocument.Parse(
-        JsonNode.Parse(System.IO.File.ReadAllText(Host.Definition(edit)))["Parameters"].ToJsonString()).RootElement);
-
     [Fact]
     public void ReloadingTheCheckpointBringsBackItsSuitsIdleAndUnpilotedAndDropsALaterOne()
     {
         Host.Fresh();
         Host.Throw(new Vector3(2f, 0f, 3f), plant: true);
-        var piloted = Board();
+        var piloted = Host.Board().ThrowId;
         Host.Throw(new Vector3(6f, 0f, 3f), plant: true, new() { ["Armor"] = 250, ["Magazine"] = 20 });
         var idle = FrameWorld.All[1].Record.ThrowId;
         Host.Capture(GameEvents.RaiseCheckpointReached);
@@ -60,7 +43,7 @@ public class CheckpointTests
         Host.Throw(new Vector3(2f, 0f, 3f), plant: true);
         Host.Wait(2.5f);
         Assert.True(FramePrewarm.Done);
-        Board();
+        Host.Board();
 
         var ended = Host.Capture(GameEvents.RaiseLevelEnded);
         Assert.Contains("camera handed back", ended);
@@ -81,7 +64,7 @@ public class CheckpointTests
     [Fact]
     public void AStateMessageTravelsAsBytesWithItsTimersAsTimeLeftAndApplyRefusesWhatNoHostSends()
     {
-        var spec = Spec();
+        var spec = Host.Spec();
         var r = new FrameRecord(5, 9, spec)
         {
             Authority = 4, Sequence = 6, DefinitionKey = 11, State = FrameState.Piloted, Pilot = 77, Sieged = true,
@@ -118,8 +101,8 @@ public class CheckpointTests
     [Fact]
     public void CaptureLeavesWrecksOutAndRestoreNeedsEveryModel()
     {
-        var spec = Spec();
-        var other = Spec(p => p["Armor"] = 300);
+        var spec = Host.Spec();
+        var other = Host.Spec(p => p["Armor"] = 300);
         var piloted = new FrameRecord(1, 1, spec)
         {
             State = FrameState.Piloted, Pilot = 7, Sieged = true, ShieldUp = true, Armor = 200f, X = 4f, Sequence = 12,

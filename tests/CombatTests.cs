@@ -1,5 +1,4 @@
 using System;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using ForgeOrdnance;
@@ -17,19 +16,10 @@ public class CombatTests
     {
         Host.Fresh();
         Host.Throw(new Vector3(2f, 0f, 3f), plant: true);
-        Game.Place(new Vector3(2f, 0f, 2.15f), 0f);
-        Host.Wait(0.2f);
-        Keys.Hold("E", 1.2f);
-        Host.Wait(1.2f);
-        Host.Wait(4.2f);
-        var r = FrameWorld.All[0].Record;
-        Assert.Equal(FrameState.Piloted, r.State);
-        return r;
+        return Host.Board();
     }
 
-    private static FrameRecord Record(Action<JsonObject> edit = null)
-        => new(1, 1, FrameSpecParser.Parse(JsonDocument.Parse(
-            JsonNode.Parse(System.IO.File.ReadAllText(Host.Definition(edit)))["Parameters"].ToJsonString()).RootElement));
+    private static FrameRecord Record(Action<JsonObject> edit = null) => new(1, 1, Host.Spec(edit));
 
     [Fact]
     public void ASalvoAtAnEnemyAheadKillsItAndTheCooldownRefusesASecond()

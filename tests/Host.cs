@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using ForgeCore;
 using ForgeOrdnance;
-using ForgeOrdnanceFrames;
 using UnityEngine;
 using Game = Stubs.Game;
 
@@ -72,6 +72,38 @@ internal static class Host
         var file = Path.Combine(Path.GetTempPath(), $"frames-test-{Environment.ProcessId}-{_files}.json");
         File.WriteAllText(file, root.ToJsonString());
         return file;
+    }
+
+    // The sample definition's suit, changed by the edit.
+    internal static FrameSpec Spec(Action<JsonObject> edit = null) => FrameSpecParser.Parse(JsonDocument.Parse(
+        JsonNode.Parse(File.ReadAllText(Definition(edit)))["Parameters"].ToJsonString()).RootElement);
+
+    // A key held for its seconds, then the wait after; what printed meanwhile.
+    internal static string Hold(string key, float seconds, float after = 0f)
+    {
+        Stubs.Keys.Hold(key, seconds);
+        return Wait(seconds) + Wait(after);
+    }
+
+    // The first suit, planted at 2,0,3, boarded from behind and booted.
+    internal static FrameRecord Board()
+    {
+        Game.Place(new Vector3(2f, 0f, 2.15f), 0f);
+        Hold("E", 1.2f, 4.2f);
+        var r = FrameWorld.All[0].Record;
+        Xunit.Assert.Equal(FrameState.Piloted, r.State);
+        return r;
+    }
+
+    // A packet on the channel as a peer would send it.
+    internal static void Receive(ulong from, string channel, string name, Action<BinaryWriter> body)
+    {
+        var stream = new MemoryStream();
+        var writer = new BinaryWriter(stream);
+        writer.Write(channel);
+        writer.Write(name);
+        body(writer);
+        Net.Receive(from, stream.ToArray());
     }
 
     internal static string Throw(Vector3 at, bool plant = false, Dictionary<string, double> overrides = null, string file = null)

@@ -1,9 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using ForgeCore;
 using ForgeOrdnance;
 using UnityEngine;
@@ -22,24 +19,13 @@ public class PeerTests
         public void Send(ulong to, byte[] packet) => Sent.Add((to, packet));
     }
 
-    private static readonly FrameSpec Sample = FrameSpecParser.Parse(JsonDocument.Parse(
-        JsonNode.Parse(File.ReadAllText(Host.Definition()))["Parameters"].ToJsonString()).RootElement);
-
-    private static void Receive(ulong from, string channel, string name, Action<BinaryWriter> body)
-    {
-        var stream = new MemoryStream();
-        var writer = new BinaryWriter(stream);
-        writer.Write(channel);
-        writer.Write(name);
-        body(writer);
-        Net.Receive(from, stream.ToArray());
-    }
+    private static readonly FrameSpec Sample = Host.Spec();
 
     private static void Receive<T>(ulong from, string name, T message) where T : unmanaged
-        => Receive(from, Plugin.Id, name, w => w.Write(FrameMessages.ToBytes(message)));
+        => Host.Receive(from, Plugin.Id, name, w => w.Write(FrameMessages.ToBytes(message)));
 
     // Forge Ordnance's state of thrower 2's throw, from the master (2).
-    private static void State(uint throwId, FrameStateMessage state, bool replayed) => Receive(2, "ForgeOrdnance", "State", w =>
+    private static void State(uint throwId, FrameStateMessage state, bool replayed) => Host.Receive(2, "ForgeOrdnance", "State", w =>
     {
         var data = FrameMessages.ToBytes(state);
         w.Write(OrdnanceApi.WorldEpoch); w.Write("frames.Exosuit"); w.Write(2UL); w.Write(throwId); w.Write((byte)1);
@@ -75,7 +61,7 @@ public class PeerTests
     {
         Host.Fresh();
         Host.Capture(() => { Game.Join(2, "Remote", local: false, master: false); Game.SetMaster(2); });
-        Receive(2, "ForgeOrdnance", "Define", w => { w.Write(OrdnanceApi.WorldEpoch); w.Write(Host.Definition()); });
+        Host.Receive(2, "ForgeOrdnance", "Define", w => { w.Write(OrdnanceApi.WorldEpoch); w.Write(Host.Definition()); });
         Host.Wait(0.1f);
     }
 
@@ -101,7 +87,7 @@ public class PeerTests
             State(2, arriving, replayed: false);
             Host.Wait(0.05f);
             Assert.Null(Find(2));
-            Receive(2, "ForgeOrdnance", "Arrive", w =>
+            Host.Receive(2, "ForgeOrdnance", "Arrive", w =>
             {
                 w.Write(OrdnanceApi.WorldEpoch); w.Write(Host.Definition()); w.Write(2UL); w.Write(2u);
                 w.Write(4f); w.Write(0f); w.Write(6f); w.Write(0f); w.Write(false);

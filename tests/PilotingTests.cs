@@ -16,13 +16,7 @@ public class PilotingTests
     private static FrameRecord Board(string file = null)
     {
         Host.Throw(new Vector3(2f, 0f, 3f), plant: true, file: file);
-        Game.Place(new Vector3(2f, 0f, 2.15f), 0f);
-        Keys.Hold("E", 1.2f);
-        Host.Wait(1.2f);
-        Host.Wait(4.2f);
-        var r = FrameWorld.All[0].Record;
-        Assert.Equal(FrameState.Piloted, r.State);
-        return r;
+        return Host.Board();
     }
 
     // Metres walked straight ahead in the seconds given.
