@@ -200,8 +200,9 @@ public static partial class CarrySlot
     {
         _settleAt = -1f;
         if (InHands is not { } item) return;
-        _agent.Inventory.Wield(InventorySlot.GearStandard, Packed(InventorySlot.GearStandard));
-        Stubs.Screen.Say($"{_agent.name} carries {item.name} on the back");
+        var gun = Packed(InventorySlot.GearStandard);
+        _agent.Inventory.Wield(InventorySlot.GearStandard, gun);
+        Stubs.Screen.Say($"{_agent.name} carries {item.name} on the back, {gun?.name} in hands");
     }
 
     private static ItemEquippable Packed(InventorySlot slot) =>

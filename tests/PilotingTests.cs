@@ -136,6 +136,29 @@ public class PilotingTests
     }
 
     [Fact]
+    public void SpecialsAndAmmoReportsAreThePilotsAndTheChargeAndSiegeWaitForEachOther()
+    {
+        var r = new FrameRecord(1, 1, Host.Spec(p => p["Siege"] = new JsonObject { ["Deploy"] = 1, ["Speed"] = 0.4 })) { State = FrameState.Idle };
+        Assert.Equal(FrameRejection.NotPilot, FrameRules.CanBoost(r, 7, 0f));
+        FrameRules.Enter(r, 7, 0f);
+        Assert.Equal(FrameRejection.NotIdle, FrameRules.CanSiege(r, 7));
+        FrameRules.Tick(r, 9f, out _);
+        Assert.Equal(FrameRejection.NotPilot, FrameRules.CanSiege(r, 8));
+        Assert.False(FrameRules.ReportAmmo(r, 8, 1, 1) || FrameRules.ReportAmmo(r, 7, -1, 0) || FrameRules.ReportAmmo(r, 7, r.Magazine, r.Reserve));
+        Assert.True(FrameRules.ReportAmmo(r, 7, 1, 2));
+
+        FrameRules.Boost(r, 10f);
+        Assert.Equal((FrameRejection.Charging, FrameRejection.Charging), (FrameRules.CanBoost(r, 7, 11f), FrameRules.CanSiege(r, 7)));
+        FrameRules.Tick(r, 11.5f, out _);
+        Assert.Equal((FrameRejection.Cooling, FrameRejection.None), (FrameRules.CanBoost(r, 7, 17.4f), FrameRules.CanSiege(r, 7)));
+        Assert.True(FrameRules.SetSiege(r, 12f, true) && !FrameRules.SetSiege(r, 12f, true));
+        Assert.Equal((FrameRejection.Planted, FrameRejection.Cooling), (FrameRules.CanBoost(r, 7, 20f), FrameRules.CanSiege(r, 7)));
+        FrameRules.Tick(r, 13f, out _);
+        Assert.Equal(FrameRejection.None, FrameRules.CanSiege(r, 7));
+        Assert.Equal(FrameRejection.NoSpecial, FrameRules.CanBoost(new FrameRecord(1, 2, Host.Spec(p => p.Remove("Boost"))) { State = FrameState.Piloted, Pilot = 7 }, 7, 0f));
+    }
+
+    [Fact]
     public void SprintHeatBuildsOnlyWithTheBonusLocksWhenFullAndUnlocksOnlyWhenCold()
     {
         var movement = new MovementSpec { HeatSeconds = 6f, CoolSeconds = 4f };
