@@ -64,6 +64,16 @@ public static partial class Net
 
     internal static ulong Self => SNet.LocalPlayer?.Lookup ?? 0;
 
+    // A message body written, or read, with the binary writer and reader.
+    internal static byte[] Bytes(Action<BinaryWriter> write)
+    {
+        var stream = new MemoryStream();
+        write(new BinaryWriter(stream));
+        return stream.ToArray();
+    }
+
+    internal static void Read(byte[] body, Action<BinaryReader> read) => read(new BinaryReader(new MemoryStream(body)));
+
     internal static bool Send(string id, ulong to, string name, byte[] body)
     {
         var link = Link;

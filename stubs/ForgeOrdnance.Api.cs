@@ -93,7 +93,7 @@ public static partial class OrdnanceApi
 
     static OrdnanceApi()
     {
-        Peers.OnBytes("Throw", (from, body) => Read(body, r =>
+        Peers.OnBytes("Throw", (from, body) => Net.Read(body, r =>
         {
             if (!Session.IsHost) return;
             var file = r.ReadString();
@@ -104,11 +104,11 @@ public static partial class OrdnanceApi
             for (int n = r.ReadInt32(); n > 0; n--) overrides[r.ReadString()] = r.ReadDouble();
             Throw(file, at, yaw, plant, overrides, from);
         }));
-        Peers.OnBytes("Define", (from, body) => Read(body, r =>
+        Peers.OnBytes("Define", (from, body) => Net.Read(body, r =>
         {
             if (FromHost(from, r)) Refusal(Load(r.ReadString(), out _));
         }));
-        Peers.OnBytes("Arrive", (from, body) => Read(body, r =>
+        Peers.OnBytes("Arrive", (from, body) => Net.Read(body, r =>
         {
             if (!FromHost(from, r)) return;
             var file = r.ReadString();
@@ -119,7 +119,7 @@ public static partial class OrdnanceApi
             bool plant = r.ReadBoolean();
             if (Refusal(Load(file, out var definition)) == null) Present(definition, thrower, id, at, yaw, plant, null);
         }));
-        Peers.OnBytes("State", (from, body) => Read(body, r =>
+        Peers.OnBytes("State", (from, body) => Net.Read(body, r =>
         {
             if (!FromHost(from, r) || !Payloads.TryGetValue(r.ReadString(), out var payload)) return;
             payload.OnData(new OrdnancePayloadData
@@ -198,7 +198,7 @@ public static partial class OrdnanceApi
         if (refusal != null) return refusal;
         if (!Session.IsHost)
         {
-            var sent = Peers.ToBytes(SNet.Master?.Lookup ?? 0, "Throw", Write(w =>
+            var sent = Peers.ToBytes(SNet.Master?.Lookup ?? 0, "Throw", Net.Bytes(w =>
             {
                 w.Write(Path.GetFullPath(file)); w.Write(at.x); w.Write(at.y); w.Write(at.z); w.Write(yaw); w.Write(plant);
                 w.Write(overrides.Count);
@@ -209,14 +209,14 @@ public static partial class OrdnanceApi
         uint id = LastThrow[thrower] = (LastThrow.TryGetValue(thrower, out var last) ? last : 0) + 1;
         Stubs.Screen.Say($"ordnance {definition.Name} thrown at {Stubs.Screen.At(at)}");
         // Peers load the definition before the throw's first state reaches them.
-        Peers.BroadcastBytes("Define", Write(w => { w.Write(WorldEpoch); w.Write(definition.File); }));
+        Peers.BroadcastBytes("Define", DefinePacket(definition));
         Payloads[definition.Payload].Execute(new OrdnanceExecution
         {
             SummonerLookup = thrower, ThrowId = id, Parameters = definition.Parameters, Definition = definition,
             Arrival = plant ? OrdnanceArrivalMode.Plant : OrdnanceArrivalMode.Drop,
             Position = at, Rotation = Quaternion.Euler(0f, yaw, 0f), Overrides = overrides,
         });
-        Peers.BroadcastBytes("Arrive", Write(w =>
+        Peers.BroadcastBytes("Arrive", Net.Bytes(w =>
         {
             w.Write(WorldEpoch); w.Write(definition.File); w.Write(thrower); w.Write(id);
             w.Write(at.x); w.Write(at.y); w.Write(at.z); w.Write(yaw); w.Write(plant);
@@ -306,12 +306,14 @@ public static partial class OrdnanceApi
     {
         if (!Session.IsHost) return;
         foreach (var definition in ByFile.Values)
-            Peers.ToBytes(peer, "Define", Write(w => { w.Write(WorldEpoch); w.Write(definition.File); }));
+            Peers.ToBytes(peer, "Define", DefinePacket(definition));
         foreach (var ((payloadId, thrower, id), (tag, data)) in States.ToArray())
             Peers.ToBytes(peer, "State", StatePacket(payloadId, thrower, id, tag, Payloads[payloadId].RefreshState(thrower, id, tag, data), true));
     }
 
-    private static byte[] StatePacket(string payloadId, ulong thrower, uint id, byte tag, byte[] data, bool replayed) => Write(w =>
+    private static byte[] DefinePacket(OrdnanceDefinition definition) => Net.Bytes(w => { w.Write(WorldEpoch); w.Write(definition.File); });
+
+    private static byte[] StatePacket(string payloadId, ulong thrower, uint id, byte tag, byte[] data, bool replayed) => Net.Bytes(w =>
     {
         w.Write(WorldEpoch); w.Write(payloadId); w.Write(thrower); w.Write(id); w.Write(tag); w.Write(replayed);
         w.Write(data.Length); w.Write(data);
@@ -325,13 +327,4 @@ public static partial class OrdnanceApi
         WorldEpoch = epoch;
         return true;
     }
-
-    private static byte[] Write(Action<BinaryWriter> write)
-    {
-        var stream = new MemoryStream();
-        write(new BinaryWriter(stream));
-        return stream.ToArray();
-    }
-
-    private static void Read(byte[] body, Action<BinaryReader> read) => read(new BinaryReader(new MemoryStream(body)));
 }

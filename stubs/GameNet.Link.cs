@@ -47,15 +47,15 @@ public sealed class TcpLink : INetLink
         return link;
     }
 
-    internal static TcpLink Connect(int port, out ulong host, out ulong self)
+    internal static TcpLink Connect(int port, out ulong self)
     {
         var client = new TcpClient();
         client.Connect(IPAddress.Loopback, port);
         var stream = client.GetStream();
         var hello = Read(stream) ?? throw new IOException("the host closed the link");
-        (host, self) = (BitConverter.ToUInt64(hello, 0), BitConverter.ToUInt64(hello, 8));
+        self = BitConverter.ToUInt64(hello, 8);
         var link = new TcpLink();
-        link.Add(host, stream);
+        link.Add(BitConverter.ToUInt64(hello, 0), stream);
         return link;
     }
 
@@ -122,7 +122,7 @@ public static partial class Game
     // A client links to the host on the port and joins as the named local player.
     public static SNet_Player Connect(int port, string name)
     {
-        Net.Link = TcpLink.Connect(port, out _, out var self);
+        Net.Link = TcpLink.Connect(port, out var self);
         Sync();
         return Join(self, name, local: true, master: false);
     }
@@ -143,7 +143,7 @@ public static partial class Game
                 _session.ToBytes(peer, "Players", Roster(peer == from ? SNet.Players : SNet.Players.Where(p => p.Lookup == from)));
             Net.Synced(from);
         });
-        _session.OnBytes("Players", (from, body) => Read(body, r =>
+        _session.OnBytes("Players", (from, body) => Net.Read(body, r =>
         {
             var master = r.ReadUInt64();
             for (var n = r.ReadInt32(); n > 0; n--)
@@ -153,7 +153,7 @@ public static partial class Game
                 if (!SNet.TryGetPlayer(lookup, out _)) SpawnPlayer(Join(lookup, name, local: false, master: lookup == master), Vector3.zero, local: false);
             }
         }));
-        _session.OnBytes("Move", (from, body) => Read(body, r =>
+        _session.OnBytes("Move", (from, body) => Net.Read(body, r =>
         {
             var agent = ForgeCore.Level.PlayerByLookup(from);
             var at = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
@@ -162,7 +162,7 @@ public static partial class Game
             agent.Pitch = pitch;
             Place(agent, at, yaw);
         }));
-        _session.OnBytes("Hurt", (from, body) => Read(body, r =>
+        _session.OnBytes("Hurt", (from, body) => Net.Read(body, r =>
         {
             var agent = ForgeCore.Level.PlayerByLookup(from);
             float damage = r.ReadSingle(), x = r.ReadSingle(), y = r.ReadSingle(), z = r.ReadSingle();
@@ -184,7 +184,7 @@ public static partial class Game
     {
         if (_session == null) return;
         var at = me.Position;
-        _session.BroadcastBytes("Move", Bytes(w => { w.Write(at.x); w.Write(at.y); w.Write(at.z); w.Write(me.Yaw); w.Write(me.Pitch); }));
+        _session.BroadcastBytes("Move", Net.Bytes(w => { w.Write(at.x); w.Write(at.y); w.Write(at.z); w.Write(me.Yaw); w.Write(me.Pitch); }));
     }
 
     // Damage sync: a hit on a client's own player reaches the host's copy of it, from the same spot.
@@ -192,22 +192,13 @@ public static partial class Game
     {
         if (_session == null || !player.IsLocallyOwned || SNet.IsMaster || SNet.Master == null) return;
         var from = source != null ? source.Position : new Vector3(float.NaN, 0f, float.NaN);
-        _session.ToBytes(SNet.Master.Lookup, "Hurt", Bytes(w => { w.Write(damage); w.Write(from.x); w.Write(from.y); w.Write(from.z); }));
+        _session.ToBytes(SNet.Master.Lookup, "Hurt", Net.Bytes(w => { w.Write(damage); w.Write(from.x); w.Write(from.y); w.Write(from.z); }));
     }
 
-    private static byte[] Roster(IEnumerable<SNet_Player> players) => Bytes(w =>
+    private static byte[] Roster(IEnumerable<SNet_Player> players) => Net.Bytes(w =>
     {
         w.Write(SNet.Master.Lookup);
         w.Write(players.Count());
         foreach (var player in players) { w.Write(player.Lookup); w.Write(player.NickName); }
     });
-
-    private static byte[] Bytes(Action<BinaryWriter> write)
-    {
-        var stream = new MemoryStream();
-        write(new BinaryWriter(stream));
-        return stream.ToArray();
-    }
-
-    private static void Read(byte[] body, Action<BinaryReader> read) => read(new BinaryReader(new MemoryStream(body)));
 }
