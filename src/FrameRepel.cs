@@ -47,8 +47,8 @@ internal static class FrameRepel
         {
             if (landed >= Budget) break;
             Vector3 at = enemy.Position;
-            // Near only supplies candidates. FrameRules.Repels makes the decision.
-            if (!FrameRules.Repels(record, at.x, at.y, at.z)) continue;
+            // Near only supplies candidates. FrameRules.Repels and Pushable make the decision.
+            if (!FrameRules.Repels(record, at.x, at.y, at.z) || !Pushable(enemy)) continue;
             // The cooldown is stamped before the push, so a push that throws still starts it.
             if (NextPush.TryGetValue(enemy.Pointer, out float next) && now < next) continue;
             NextPush[enemy.Pointer] = now + EnemyCooldown;

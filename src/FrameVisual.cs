@@ -661,7 +661,8 @@ internal sealed partial class FrameVisual : IBodySoundHandler
         }
         // Plate timers survive only in Idle.
         if (r.State != FrameState.Idle) _ejectStart = _closeStart = -1f;
-        _voiceAt = _bootAt = -1f;
+        // The boot's cues run on past Entering into Piloted.
+        if (from != FrameState.Entering || r.State != FrameState.Piloted) _voiceAt = _bootAt = -1f;
         // A replayed state has already run part of its course.
         if (replayed)
         {

@@ -723,6 +723,7 @@ internal static class FrameWorld
         {
             if (Units[i].Visual is { } v) Step("suit visual", v.Destroy);
             Units[i].Visual = null;
+            ClearHostPilot(Units[i]);
         }
         Units.Clear(); ById.Clear(); Pending.Clear();
         Step("repel", FrameRepel.Clear);

@@ -41,7 +41,7 @@ internal sealed class FireClock
         // The caller already fired the shot that was due. Step past it before counting extras.
         this._due += interval;
         // At most MaxPerFrame - 1 extras, so a frame fires no more than four shots in total.
-        // Example: due 1, interval 0.5, now 2.2 pays 1.5 and 2.0, returns 2, next 2.5.
+        // Example: due 1, interval 0.1, now 1.22 pays 1.1 and 1.2, returns 2, next 1.3.
         while (this._due <= now && shots < (MaxPerFrame - 1))
         {
             shots++;

@@ -47,6 +47,8 @@ public class CheckpointTests
 
         var ended = Host.Capture(GameEvents.RaiseLevelEnded);
         Assert.Contains("camera handed back", ended);
+        // The suit's noise lease on its pilot ends with the level.
+        Assert.Contains("Host noise x1", ended);
         Assert.Contains("sounds of " + Plugin.Id + " stopped", ended);
         Assert.Equal("no suits", FramesControl.State());
         Assert.False(FramePrewarm.Done);

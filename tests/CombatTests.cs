@@ -64,8 +64,12 @@ public class CombatTests
             Assert.True(spit.WasCollected);
             Assert.Equal((46f, 400f), (r.Shield, r.Armor));
 
+            var rooted = Game.SpawnEnemy(new Vector3(1.5f, 0f, 4.5f));
+            rooted.EnemyBalancingData.CanBePushed = false;
             var enemy = Game.SpawnEnemy(new Vector3(2f, 0f, 4.5f));
-            Assert.Contains(enemy.name + " pushed", Host.Wait(0.3f));
+            var pushed = Host.Wait(0.3f);
+            Assert.Contains(enemy.name + " pushed", pushed);
+            Assert.DoesNotContain(rooted.name + " pushed", pushed);
             Assert.True(enemy.Position.z > 5f);
 
             Game.Hurt(100f, new Vector3(2f, 0f, 10f));

@@ -65,7 +65,8 @@ public class PresentationTests
                 Thrower = r.Thrower, ThrowId = r.ThrowId, Kind = (byte)FrameRequestKind.Enter,
                 Epoch = OrdnanceApi.WorldEpoch, Drive = r.Drive
             })));
-            Has(Host.Wait(5f), "Mate: 2 renderers hidden");
+            // A mate's suit boots and says it is ready once piloted.
+            Has(Host.Wait(5f), "Mate: 2 renderers hidden", "sound frames.boot", "sound frames.voice-ready");
             Assert.Equal((FrameState.Piloted, 2ul), (r.State, r.Pilot));
 
             Player.PlayerBackpackManager.TryGetBackpack(mate, out var backpack);
